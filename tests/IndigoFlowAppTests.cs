@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
-using ZendeMex.Flow;
 
 // Port 8787 and the named mutex are shared by every test.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
