@@ -235,7 +235,10 @@ namespace ZendeMex.Flow
                 psi.UseShellExecute = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
 
+                // Releases the handle of the process this replaces, which Restart has killed.
+                Process previous = serverProcess;
                 serverProcess = Process.Start(psi);
+                if (previous != null) previous.Dispose();
             }
             catch (Exception ex)
             {
@@ -302,22 +305,27 @@ namespace ZendeMex.Flow
 
         private void RestartServer()
         {
+            Process previous = serverProcess;
             try
             {
                 if (serverProcess != null && !serverProcess.HasExited)
                 {
                     serverProcess.Kill();
-                    // Gives the old process up to 2 s to release the port. If it is still running
-                    // after that, the new server is started anyway.
+                    // Gives the old process up to 2 s to release the port.
                     serverProcess.WaitForExit(2000);
                 }
             }
             catch {}
             
-            StartServer();
+            // As at startup, a listener still on the port (one this instance did not start, or
+            // an old process that has not exited) means a new node could not bind to it.
+            if (!IsPortInUse(SERVER_PORT))
+            {
+                StartServer();
+            }
             
-            // Notify the user
-            if (trayIcon != null)
+            // Notify the user only when a new server process was started
+            if (trayIcon != null && serverProcess != null && serverProcess != previous)
             {
                 trayIcon.ShowBalloonTip(2000, "IndigoFlow Studio", "Server engine restarted on port 8787.", ToolTipIcon.Info);
             }

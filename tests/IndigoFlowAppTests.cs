@@ -97,8 +97,10 @@ namespace ZendeMex.Flow.Tests
         {
             IndigoFlowApp app = Start();
             Process old = Field<Process>(app, "serverProcess");
+            int oldId = old.Id;
             Click(app, "Restart Studio Engine");
-            Assert.True(old.HasExited);
+            // Restart disposes the old Process, so it is looked up again by id.
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(oldId));
             Process fresh = Field<Process>(app, "serverProcess");
             Assert.NotSame(old, fresh);
             WaitFor(Answers);
