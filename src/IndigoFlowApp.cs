@@ -262,8 +262,8 @@ namespace ZendeMex.Flow
 
         public static void OpenStudioWindow()
         {
-            string edgePath = @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
-            string edgePath2 = @"C:\Program Files\Microsoft\Edge\Application\msedge.exe";
+            string edgeX86Path = @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
+            string edge64BitPath = @"C:\Program Files\Microsoft\Edge\Application\msedge.exe";
             string chromePath = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
             
             // isolated user data directory for the app window
@@ -277,14 +277,14 @@ namespace ZendeMex.Flow
             {
                 // Tries Edge (x86 path), then Edge (64-bit path), then Chrome. The first one found
                 // wins.
-                if (File.Exists(edgePath))
+                if (File.Exists(edgeX86Path))
                 {
-                    Process.Start(new ProcessStartInfo(edgePath, "--app=" + APP_URL + " --user-data-dir=\"" + profileDir + "\"") { UseShellExecute = false });
+                    Process.Start(new ProcessStartInfo(edgeX86Path, "--app=" + APP_URL + " --user-data-dir=\"" + profileDir + "\"") { UseShellExecute = false });
                     return;
                 }
-                if (File.Exists(edgePath2))
+                if (File.Exists(edge64BitPath))
                 {
-                    Process.Start(new ProcessStartInfo(edgePath2, "--app=" + APP_URL + " --user-data-dir=\"" + profileDir + "\"") { UseShellExecute = false });
+                    Process.Start(new ProcessStartInfo(edge64BitPath, "--app=" + APP_URL + " --user-data-dir=\"" + profileDir + "\"") { UseShellExecute = false });
                     return;
                 }
                 if (File.Exists(chromePath))
