@@ -200,10 +200,9 @@ namespace ZendeMex.Flow
                 using (TcpClient tcp = new TcpClient())
                 {
                     var result = tcp.BeginConnect("127.0.0.1", port, null, null);
-                    var waitHandle = result.AsyncWaitHandle;
                     // Waits at most 400 ms for the connect. On a timeout, the using block disposes
                     // the half-open client. Any socket error counts as not in use.
-                    if (waitHandle.WaitOne(400) && tcp.Connected)
+                    if (result.AsyncWaitHandle.WaitOne(400) && tcp.Connected)
                     {
                         tcp.EndConnect(result);
                         return true;
@@ -255,7 +254,7 @@ namespace ZendeMex.Flow
             {
                 if (IsPortInUse(SERVER_PORT))
                     return true;
-                System.Threading.Thread.Sleep(250);
+                Thread.Sleep(250);
             }
             return false;
         }
